@@ -39,7 +39,7 @@ namespace UnityEngine
         static GameObject Copy(GameObject original, Transform parent)
         {
             var map = new Dictionary<Object, Object>();
-            foreach (var go in original.Hierarchy(true))
+            foreach (var go in original.Hierarchy(true).ToList())
             {
                 var twin = (GameObject)go.MemberwiseClone();
                 twin.components = go.components.Select(c => (Component)(map[c] = (Object)c.MemberwiseClone())).ToList();

@@ -14,14 +14,13 @@ using Object = UnityEngine.Object;
 
 namespace BeggarAndBouncer.Tests
 {
-    // Each test starts in a fresh scene with no plug-in and no config file, and reads the log it prints.
+    // Each test loads the plug-in as the example host does, from no config file, and reads the log it prints.
     public sealed class JobTests : IDisposable
     {
         const string ConfigPath = "BepInEx/config/com.welmetro.beggarandbouncer.cfg";
 
         readonly TextWriter console = Console.Out;
         readonly StringWriter log = new StringWriter();
-        GameObject loader;
 
         public JobTests()
         {
@@ -33,7 +32,7 @@ namespace BeggarAndBouncer.Tests
         public void Dispose()
         {
             Console.SetOut(console);
-            Object.Destroy(loader);
+            Object.Destroy(Host.Loader);
             SceneManager.LoadScene("title");
         }
 
@@ -52,9 +51,7 @@ namespace BeggarAndBouncer.Tests
             WriteConfig("[Beggar]\nOrdinaryWinChance = 0.25\nCostMultiplier = 1.5\n");
             var before = PrefabNames();
 
-            loader = new GameObject("BepInEx_Manager");
-            Object.DontDestroyOnLoad(loader);
-            loader.AddComponent<Plugin>();
+            Host.LoadPlugin();
 
             var text = File.ReadAllText(ConfigPath);
             Assert.Equal(9, text.Split('\n').Count(line => line.Contains(" = ")));
