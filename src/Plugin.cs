@@ -292,6 +292,7 @@ namespace BeggarAndBouncer
             light.intensity = 4f;
             light.color = color;
 
+            prefab.AddComponent<Highlight>();
             var marker = prefab.AddComponent<GooberMarker>();
             marker.isBeggar = isBeggar;
             // The marker tags these objects for the hooks above, and it stores which character the

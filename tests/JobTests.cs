@@ -42,6 +42,13 @@ namespace BeggarAndBouncer.Tests
             File.WriteAllText(ConfigPath, text);
         }
 
+        static void EnterWithPlugin()
+        {
+            Host.LoadPlugin();
+            Host.EnterBazaar();
+            Host.Wait(3f);
+        }
+
         static string[] PrefabNames() => Resources.FindObjectsOfTypeAll<GooberMarker>()
             .Where(m => !m.gameObject.scene.IsValid()).Select(m => m.name).ToArray();
 
@@ -59,6 +66,25 @@ namespace BeggarAndBouncer.Tests
             Assert.Contains("CostMultiplier = 2\n", text);
             Assert.Equal(new[] { "BB_Beggar_Interactable", "BB_Bouncer_Interactable" },
                 PrefabNames().Skip(before.Length));
+        }
+
+        [Fact]
+        public void LookHighlightsTheStatueBesideEachAndPlaysItsPickupAura()
+        {
+            EnterWithPlugin();
+            Host.Wait(0.5f);
+
+            foreach (var (beggar, statue, system) in new[] {
+                (true, Host.BeggarStatue, "VoidSystem/Loops for Beggar"),
+                (false, Host.BouncerStatue, "LunarSystem/Loops for Bouncer") })
+            {
+                var aura = Host.Find(beggar).transform.Find("GooberAura");
+                Assert.Equal(statue, Host.Find(beggar).GetComponent<Highlight>().targetRenderer.transform.position);
+                Assert.NotNull(aura.GetComponent<Light>());
+                Assert.All(aura.Find("PickupStyleAura").gameObject.GetComponentsInChildren<ParticleSystem>(true),
+                    particles => Assert.True(particles.isPlaying));
+                Assert.Contains("Installed " + system + " (particle systems=1)", log.ToString());
+            }
         }
     }
 }
