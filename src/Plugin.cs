@@ -574,17 +574,17 @@ namespace BeggarAndBouncer
                 {
                     // The unit direction from the beggar statue to the bouncer statue is used both
                     // to offset the spawn point and to aim the throw.
-                    var statue = (BouncerPosition
-                                 - BeggarPosition).normalized;
+                    var towardBouncer = (BouncerPosition
+                                         - BeggarPosition).normalized;
                     var origin = BeggarPosition
                                  + Vector3.up * 2f
-                                 + statue * 0.4f;
+                                 + towardBouncer * 0.4f;
 
                     // Eject toward the other statue and upward.
                     PickupDropletController.CreatePickupDroplet(
                         item,
                         origin,
-                        statue * 9f + Vector3.up * 10f);
+                        towardBouncer * 9f + Vector3.up * 10f);
 
                     gaveItem = true;
                     Logger.LogInfo("[BeggarBouncer] Beggar attempt "
@@ -643,17 +643,17 @@ namespace BeggarAndBouncer
                            || (void2 != null && void2.Count > 0)
                            || (void3 != null && void3.Count > 0);
 
-            var w1 = useVoid ? void1 : run.availableTier1DropList;
-            var w2 = useVoid ? void2 : run.availableTier2DropList;
-            var w3 = useVoid ? void3 : run.availableTier3DropList;
+            var tier1 = useVoid ? void1 : run.availableTier1DropList;
+            var tier2 = useVoid ? void2 : run.availableTier2DropList;
+            var tier3 = useVoid ? void3 : run.availableTier3DropList;
 
             // 60 / 30 / 10 rarity distribution with automatic pool fallback.
             int roll = UnityEngine.Random.Range(0, 100);
-            var selected = roll < 60 ? w1 : roll < 90 ? w2 : w3;
+            var selected = roll < 60 ? tier1 : roll < 90 ? tier2 : tier3;
             // An empty chosen tier falls back to the first non-empty tier in order 1, 2, 3.
             // PickupIndex.none is returned only when all three are empty.
             if (selected == null || selected.Count == 0)
-                selected = new[] { w1, w2, w3 }
+                selected = new[] { tier1, tier2, tier3 }
                     .FirstOrDefault(x => x != null && x.Count > 0);
 
             return selected != null && selected.Count > 0
