@@ -45,7 +45,7 @@ namespace BeggarAndBouncer
             // Runs every frame while the token matches, so ApplyClientPardon is called repeatedly,
             // not once.
             if (interaction && !isBeggar &&
-                interaction.NetworkdisplayNameToken == "BB_BOUNCER_PARDONED" && Plugin.Instance)
+                interaction.NetworkdisplayNameToken == Plugin.PardonToken && Plugin.Instance)
             {
                 Plugin.Instance.ApplyClientPardon();
             }

@@ -23,7 +23,7 @@ namespace BeggarAndBouncer
 
         internal static Plugin Instance;
 
-        private const string PardonToken = "BB_BOUNCER_PARDONED";
+        internal const string PardonToken = "BB_BOUNCER_PARDONED";
         private const string BouncerTitle = "BB_BOUNCER_TITLE";
         private const string BeggarTitle = "BB_BEGGAR_TITLE";
         static readonly Vector3 BeggarPosition =
@@ -145,7 +145,7 @@ namespace BeggarAndBouncer
             // because sceneLoaded will not fire for that scene.
             StartCoroutine(InitializeExistingScene());
 
-            Logger.LogInfo("[BeggarBouncer] v0.2.9 loaded. Registered entrance interaction prefabs.");
+            Logger.LogInfo("[BeggarBouncer] v" + Version + " loaded. Registered entrance interaction prefabs.");
         }
 
         void OnDestroy()
@@ -326,7 +326,7 @@ namespace BeggarAndBouncer
             StartCoroutine(SpawnWhenReady());
         }
 
-        System.Collections.IEnumerator SpawnWhenReady()
+        IEnumerator SpawnWhenReady()
         {
             yield return new WaitForSeconds(2.5f);
             // Spawning is server only, and the scene is rechecked because the player may have left
