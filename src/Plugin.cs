@@ -621,11 +621,10 @@ namespace BeggarAndBouncer
 
             // The next price uses the number of gambles already made. With base 1 and multiplier 2
             // this gives 1, 2, 4, 8 and so on, and the 15th attempt costs 16384.
-            int nextCost = CalculateCost(
+            pi.Networkcost = CalculateCost(
                 beggarBase.Value,
                 beggarMultiplier.Value,
                 gamblesThisVisit);
-            pi.Networkcost = nextCost;
         }
 
         static PickupIndex RollItem()
@@ -809,8 +808,7 @@ namespace BeggarAndBouncer
             GameObject source,
             string systemName)
         {
-            var transforms = source.GetComponentsInChildren<Transform>(true);
-            foreach (var transform in transforms)
+            foreach (var transform in source.GetComponentsInChildren<Transform>(true))
             {
                 if (transform.name != systemName) continue;
                 var loops = transform.Find("Loops");
