@@ -109,7 +109,7 @@ namespace BeggarAndBouncer.Tests
                 Assert.Contains("Installed " + system + " (particle systems=1)", log.ToString());
             }
         }
-    
+
         [Fact]
         public void BazaarVisitSpawnsThePairOnceAtItsStatuesAndAfreshAfterComingBack()
         {
